@@ -33,7 +33,7 @@ namespace System.Management.Automation
         // Runs the script read from standard input with the parameters set before it, writes each
         // output object's string form ended by a NUL, and on a parse or terminating error writes
         // only the error's text to standard error and exits 1.
-        private const string Host =
+        private const string HostScript =
             "try { $s = [scriptblock]::Create([Console]::In.ReadToEnd()) }" +
             " catch { [Console]::Error.Write($_.Exception.InnerException.Message); exit 1 }" +
             " try { & $s @p 2>$null 3>$null 4>$null 5>$null 6>$null | ForEach-Object { [Console]::Out.Write([string]$_ + [char]0) } }" +
@@ -68,7 +68,7 @@ namespace System.Management.Automation
             {
                 command.Append("$p[" + Quote(parameter.Key) + "] = " + Quote(Convert.ToString(parameter.Value)) + "; ");
             }
-            command.Append(Host);
+            command.Append(HostScript);
 
             ProcessStartInfo startInfo = new ProcessStartInfo("pwsh", "-NoProfile -NonInteractive -EncodedCommand "
                 + Convert.ToBase64String(Encoding.Unicode.GetBytes(command.ToString())));
