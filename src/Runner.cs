@@ -119,9 +119,8 @@ namespace dotNET {
             StringCollection cpo = CompResults.Output;
             string compileErrors = "Error: Compilation failed";
 
-            // Errors also lists warnings. A build with warnings only is reported as failed here
-            // even though an assembly was produced.
-            if (CompResults.Errors.Count > 0)
+            // Errors also lists warnings, so only a build with errors is reported as failed.
+            if (CompResults.Errors.HasErrors)
             {
                 if (cpo.Count > 0)
                     compileErrors += Environment.NewLine;
@@ -290,10 +289,10 @@ namespace dotNET {
                 if (rkObject != null)
                 {
                     this.PSVersion = rkObject.ToString();
-                    // Only the first character is parsed as the major version, so "5.1.19041"
-                    // gives 5. A two-digit major such as "10.0" would read as 1. A non-digit first
-                    // character throws and lands in the catch, returning false.
-                    version = Int32.Parse(this.PSVersion.Substring(0, 1));
+                    // The number before the first '.' is the major version, so "5.1.19041" gives 5.
+                    // A value that does not start with a number throws and lands in the catch,
+                    // returning false.
+                    version = Int32.Parse(this.PSVersion.Split('.')[0]);
 
                     if (version < 5)
                     {
@@ -383,6 +382,7 @@ namespace dotNET {
             }
             catch (Exception ex)
             {
+                rs.Close();
                 PSOutput.Add(new PSObject(ex.ToString()));
                 return PSOutput;
             }
@@ -396,9 +396,9 @@ namespace dotNET {
                 {
                     ps = (string)o;
                     // Each entry must be "name=value"; an entry without '=' makes sParam[1] throw
-                    // IndexOutOfRangeException, which is not caught here. Text after a second '='
-                    // is dropped, so "a=b=c" passes "b" for a.
-                    string[] sParam = ps.Split('=');
+                    // IndexOutOfRangeException, which is not caught here. Only the first '=' splits,
+                    // so "a=b=c" passes "b=c" for a.
+                    string[] sParam = ps.Split(new char[] { '=' }, 2);
 
                     psh.AddParameter(sParam[0].Trim(), sParam[1].Trim());
                 }
@@ -411,8 +411,7 @@ namespace dotNET {
             }
             catch (Exception ex)
             {
-                // On this path and the two earlier ones, the opened runspace is not closed. Only a
-                // successful Invoke reaches rs.Close().
+                rs.Close();
                 PSOutput.Add(new PSObject(ex.ToString()));
                 return PSOutput;
             }

@@ -39,7 +39,7 @@ namespace dotNET.Tests
         public void CompilesFileAndRunsItsMethod()
         {
             string fileName = Path.GetTempFileName();
-            File.WriteAllText(fileName, "public class Echo { public string Say(string a, string b) { return b + a; } }");
+            File.WriteAllText(fileName, "public class Echo { public string Say(string a, string b) { int unused; return b + a; } }");
             Assert.Null(this.runner.CompileFile("cs", fileName));
             Assert.Equal("ba", this.runner.RunString("Echo", "", "Say", "a|b", "|"));
             File.Delete(fileName);
@@ -64,7 +64,7 @@ namespace dotNET.Tests
         {
             Collection<PSObject> output = this.runner.RunPSCode("param($Name, $Count) \"$Name x$Count\"; [int]$Count * 2", "Name=Ünïcode 'q', Count=21");
             Assert.Equal(new[] { "Ünïcode 'q' x21", "42" }, new[] { output[0].ToString(), output[1].ToString() });
-            Assert.Equal("a-b" + Environment.NewLine, this.runner.RunPSCodeString("param($x) $x -join '-'", "x=a-b", ",", false));
+            Assert.Equal("Server=db;User=me" + Environment.NewLine, this.runner.RunPSCodeString("param($Conn) $Conn", "Conn=Server=db;User=me", "|", false));
         }
 
         [Fact]
@@ -88,6 +88,8 @@ namespace dotNET.Tests
             {
                 key.SetValue("PowerShellVersion", "4.0");
                 Assert.False(this.runner.IsPowerShellInstalled());
+                key.SetValue("PowerShellVersion", "10.0");
+                Assert.True(this.runner.IsPowerShellInstalled());
                 key.SetValue("PowerShellVersion", "5.1.19041");
                 Assert.True(this.runner.IsPowerShellInstalled());
             }
