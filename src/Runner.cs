@@ -270,7 +270,7 @@ namespace dotNET {
             // Both keys use the "3" engine subkey, which holds the version for PowerShell 3 and
             // newer. A machine with only an older engine finds neither key and reports false.
             const string PSkey = @"Software\Microsoft\PowerShell\3\PowerShellEngine";
-            const string PSkey_x64 = @"Software\Wow6432Node\PowerShell\3\PowerShellEngine";
+            const string PSkey_x64 = @"Software\Wow6432Node\Microsoft\PowerShell\3\PowerShellEngine";
 
             RegistryKey rk;
             object rkObject;
@@ -392,15 +392,25 @@ namespace dotNET {
                 // Adding parameters if needed
                 string ps;
 
-                foreach (object o in psParameters)
+                try
                 {
-                    ps = (string)o;
-                    // Each entry must be "name=value"; an entry without '=' makes sParam[1] throw
-                    // IndexOutOfRangeException, which is not caught here. Only the first '=' splits,
-                    // so "a=b=c" passes "b=c" for a.
-                    string[] sParam = ps.Split(new char[] { '=' }, 2);
+                    foreach (object o in psParameters)
+                    {
+                        ps = (string)o;
+                        // Each entry must be "name=value"; an entry without '=' makes sParam[1] throw
+                        // IndexOutOfRangeException, which comes back as output like other failures.
+                        // Only the first '=' splits, so "a=b=c" passes "b=c" for a.
+                        string[] sParam = ps.Split(new char[] { '=' }, 2);
 
-                    psh.AddParameter(sParam[0].Trim(), sParam[1].Trim());
+                        psh.AddParameter(sParam[0].Trim(), sParam[1].Trim());
+                    }
+                }
+                catch (Exception ex)
+                {
+                    psh.Dispose();
+                    rs.Close();
+                    PSOutput.Add(new PSObject(ex.ToString()));
+                    return PSOutput;
                 }
             }
 
@@ -411,11 +421,13 @@ namespace dotNET {
             }
             catch (Exception ex)
             {
+                psh.Dispose();
                 rs.Close();
                 PSOutput.Add(new PSObject(ex.ToString()));
                 return PSOutput;
             }
 
+            psh.Dispose();
             rs.Close();
 
             return PSOutput;

@@ -28,7 +28,7 @@ namespace System.Management.Automation
         }
     }
 
-    public class PowerShell
+    public class PowerShell : IDisposable
     {
         // Runs the script read from standard input with the parameters set before it, writes each
         // output object's string form ended by a NUL, and on a parse or terminating error writes
@@ -100,6 +100,11 @@ namespace System.Management.Automation
                 }
                 return output;
             }
+        }
+
+        // Each Invoke starts and ends its own pwsh process, so nothing is held between calls.
+        public void Dispose()
+        {
         }
 
         // A single-quoted PowerShell string; each kind of single quote inside is doubled.
