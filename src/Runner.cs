@@ -40,7 +40,7 @@ namespace dotNET {
             set
             {
                 // Values outside 0..1 are ignored silently and the current mode is kept.
-                if ((value >= 0) && (value <= 1))
+                if ((value >= OutputDirect) && (value <= OutputBuffer))
                     outputMode = value;
             }
         }
