@@ -190,7 +190,7 @@ namespace dotNET {
                 // Every argument stays a string. CreateInstance can only match a public
                 // constructor whose parameters accept strings, in this count and order. A null
                 // array selects the parameterless constructor.
-                constructorParameters = new List<string>(cp).ToArray();
+                constructorParameters = cp;
             }
 
 
@@ -207,7 +207,7 @@ namespace dotNET {
                     mp[j] = mp[j].Trim();
                 }
 
-                methodParameters = new List<string>(mp).ToArray();
+                methodParameters = mp;
             }
 
 
