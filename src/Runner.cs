@@ -325,18 +325,14 @@ namespace dotNET {
 
         public Collection<PSObject> RunPSCode(string Code, string Parameters = "", string Separator = ",", bool STA = true)
         {
-            object[] psParameters = null;
-            string[] parameters;
+            string[] psParameters = null;
 
             // Creating parameters if needed
             if (!string.IsNullOrEmpty(Parameters))
             {
                 // Only the first character of Separator is used, and entries are not trimmed until
                 // they are split on '='.
-                parameters = Parameters.Split(Separator[0]);
-
-                // Create parameters array
-                psParameters = new List<string>(parameters).ToArray();
+                psParameters = Parameters.Split(Separator[0]);
             }
 
             Collection<PSObject> PSOutput = new Collection<PSObject>();
@@ -390,13 +386,10 @@ namespace dotNET {
             if (psParameters != null)
             {
                 // Adding parameters if needed
-                string ps;
-
                 try
                 {
-                    foreach (object o in psParameters)
+                    foreach (string ps in psParameters)
                     {
-                        ps = (string)o;
                         // Each entry must be "name=value"; an entry without '=' makes sParam[1] throw
                         // IndexOutOfRangeException, which comes back as output like other failures.
                         // Only the first '=' splits, so "a=b=c" passes "b=c" for a.
