@@ -383,11 +383,11 @@ namespace dotNET {
                 return PSOutput;
             }
 
-            if (psParameters != null)
+            try
             {
-                // Adding parameters if needed
-                try
+                if (psParameters != null)
                 {
+                    // Adding parameters if needed
                     foreach (string ps in psParameters)
                     {
                         // Each entry must be "name=value"; an entry without '=' makes sParam[1] throw
@@ -398,17 +398,7 @@ namespace dotNET {
                         psh.AddParameter(sParam[0].Trim(), sParam[1].Trim());
                     }
                 }
-                catch (Exception ex)
-                {
-                    psh.Dispose();
-                    rs.Close();
-                    PSOutput.Add(new PSObject(ex.ToString()));
-                    return PSOutput;
-                }
-            }
 
-            try
-            {
                 // Invoking command(s)
                 PSOutput = psh.Invoke();
             }
